@@ -10,7 +10,7 @@ namespace PushNotificationsClient
     {
         public HttpClient Create()
         {
-            return new HttpClient();
+            return new HttpClient(new WebRequestHandler());
         }
     }
 }

@@ -90,14 +90,15 @@ namespace PushNotificationsClient
                                 return;
                             }
                         }
-                        // Response is null after a retried failure, which falls to default and
-                        // waits a second time before the next poll.
+                        // Response is null after a retried failure, which has waited already, so
+                        // the next poll starts at once.
                         switch (response?.StatusCode)
                         {
                             case HttpStatusCode.OK:
                                 if (NotificationReceived != null)
                                     NotificationReceived(response.Content.ReadAsStringAsync().Result);
                                 break;
+                            case null:
                             case HttpStatusCode.RequestTimeout:
                                 // Server ended the long poll with nothing to send, so poll again
                                 // at once.
@@ -113,8 +114,7 @@ namespace PushNotificationsClient
 
         public void CancelSubscription()
         {
-            // Throws NullReferenceException if Subscribe was never called.
-            _cancellationTokenSource.Cancel();
+            _cancellationTokenSource?.Cancel();
         }
 
         private void DelayUntilNextTry(CancellationToken cancellationToken)

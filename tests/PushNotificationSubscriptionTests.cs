@@ -13,11 +13,12 @@ namespace PushNotificationsClient.Tests
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
 
         // A caller's own factory: records when each poll starts, answers the polls in turn with the given
-        // status codes or exceptions, then holds every later poll until it is cancelled.
+        // status codes or exceptions, or hands the polls to Inner, then holds every later poll until it is cancelled.
         private class Factory : HttpMessageHandler, IHttpClientFactory
         {
             public readonly BlockingCollection<DateTime> Polls = new BlockingCollection<DateTime>();
             public Uri LastUri;
+            public IHttpClientFactory Inner;
             private readonly ConcurrentQueue<object> _answers;
 
             public Factory(params object[] answers)
@@ -28,7 +29,7 @@ namespace PushNotificationsClient.Tests
             public HttpClient Create()
             {
                 Polls.Add(DateTime.UtcNow);
-                return new HttpClient(this, false);
+                return Inner != null ? Inner.Create() : new HttpClient(this, false);
             }
 
             public DateTime NextPoll()
@@ -53,7 +54,7 @@ namespace PushNotificationsClient.Tests
 
         private static PushNotificationSubscription Subscription(IHttpClientFactory factory, double retrySeconds)
         {
-            return new PushNotificationSubscription("http://127.0.0.1:9", "news", "u1", factory)
+            return new PushNotificationSubscription("http://127.0.0.1:1", "news", "u1", factory)
             {
                 RetryTimeout = TimeSpan.FromSeconds(retrySeconds)
             };
@@ -74,7 +75,7 @@ namespace PushNotificationsClient.Tests
             string notification;
             Assert.True(notifications.TryTake(out notification, Wait));
             Assert.Equal("note 1", notification);
-            Assert.Equal("http://127.0.0.1:9/topics/news?uid=u1&seen=3", factory.LastUri.ToString());
+            Assert.Equal("http://127.0.0.1:1/topics/news?uid=u1&seen=3", factory.LastUri.ToString());
         }
 
         [Fact]
@@ -105,6 +106,24 @@ namespace PushNotificationsClient.Tests
             Assert.Single(factory.Polls);
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void UnreachableHostOrClientTimeoutIsRetriedAfterOneRetryTimeout(bool unreachable)
+        {
+            var factory = new Factory { Inner = unreachable ? new HttpClientFactory() : null };
+            var subscription = Subscription(factory, 2);
+            subscription.LongPollingConnectionTimeout = TimeSpan.FromSeconds(unreachable ? 60 : 0.3);
+            var errors = 0;
+            subscription.ErrorOccured += exception => errors++;
+            subscription.Subscribe();
+            var first = factory.NextPoll();
+            var wait = factory.NextPoll() - first;
+            subscription.CancelSubscription();
+            Assert.Equal(0, errors);
+            Assert.InRange(wait.TotalSeconds, 2, 3.5);
+        }
+
         [Fact]
         public void CancelEndsTheLoopDuringAWaitOrAPollAndSubscribeStartsAFreshOne()
         {
@@ -113,6 +132,7 @@ namespace PushNotificationsClient.Tests
             var events = 0;
             subscription.NotificationReceived += notification => events++;
             subscription.ErrorOccured += exception => events++;
+            subscription.CancelSubscription();
             subscription.Subscribe();
             subscription.Subscribe();
             factory.NextPoll();
