@@ -12,8 +12,8 @@ namespace PushNotificationsClient.Tests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
 
-        // A caller's own factory: records when each poll starts, answers the polls in turn with the given
-        // status codes or exceptions, or hands the polls to Inner, then holds every later poll until it is cancelled.
+        // A caller's own factory: records when each poll starts and hands it to Inner, or answers the polls
+        // in turn with the given status codes or exceptions, then holds each later one until it is cancelled.
         private class Factory : HttpMessageHandler, IHttpClientFactory
         {
             public readonly BlockingCollection<DateTime> Polls = new BlockingCollection<DateTime>();
