@@ -35,17 +35,19 @@ class SubscriptionServer
     static void Answer(HttpListenerContext context, TimeSpan hold)
     {
         var request = context.Request;
+        var topic = request.Url.AbsolutePath;
         List<string> notifications;
         lock (Topics)
-            if (!Topics.TryGetValue(request.Url.AbsolutePath, out notifications))
-                Topics[request.Url.AbsolutePath] = notifications = new List<string>();
+            if (!Topics.TryGetValue(topic, out notifications))
+                Topics[topic] = notifications = new List<string>();
+        var published = new StreamReader(request.InputStream).ReadToEnd();
         string body = "";
         var status = 200;
         lock (notifications)
         {
             if (request.HttpMethod == "POST")
             {
-                notifications.Add(new StreamReader(request.InputStream).ReadToEnd());
+                notifications.Add(published);
                 Monitor.PulseAll(notifications);
             }
             else
