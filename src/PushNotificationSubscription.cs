@@ -92,6 +92,7 @@ namespace PushNotificationsClient
                         }
                         // Response is null after a retried failure, which has waited already, so
                         // the next poll starts at once.
+                        using (response)
                         switch (response?.StatusCode)
                         {
                             case HttpStatusCode.OK:
