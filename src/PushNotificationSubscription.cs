@@ -73,12 +73,12 @@ namespace PushNotificationsClient
                                     DelayUntilNextTry(cancellationToken);
                                     break;
                                 }
-                                var ttce = innerException as TaskCanceledException;
-                                if (ttce != null)
+                                var taskCanceledException = innerException as TaskCanceledException;
+                                if (taskCanceledException != null)
                                 {
                                     // A cancellation from a token other than ours is an HttpClient
                                     // timeout, so it is retried after the delay.
-                                    if (ttce.CancellationToken != cancellationToken)
+                                    if (taskCanceledException.CancellationToken != cancellationToken)
                                     {
                                         DelayUntilNextTry(cancellationToken);
                                         break;
